@@ -27,7 +27,7 @@ namespace AlneDex.STS.Security
                 if (responseMessage.QueryResult != null)
                 {
                     var RequestMessageInner = new UserGetByIdRequestMessage(AlneDexUtils.STSRequestMessageInfo());
-                    RequestMessageInner.Id = responseMessage.QueryResult.Id;
+                    RequestMessageInner.Id = responseMessage.QueryResult.UserId;
 
                     var responseMessageInner = alertService.UserGetById(RequestMessageInner);
 
