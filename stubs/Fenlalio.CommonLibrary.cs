@@ -21,9 +21,6 @@ namespace Fenlalio.CommonLibrary.SOA
         string RemoteHostAddress { get; }
     }
 
-    /// <summary>
-    /// The header of a services call.
-    /// </summary>
     public class RequestMessageInfo : IRequestCaller
     {
         public ApplicationNamesEnum ApplicationName { get; set; }
@@ -83,9 +80,6 @@ namespace Fenlalio.CommonLibrary.Common
 
 namespace Fenlalio.CommonLibrary.Helpers
 {
-    /// <summary>
-    /// Writes errors to System.Diagnostics.Trace.
-    /// </summary>
     public class LogHelper
     {
         public static LogHelper Instance { get; } = new LogHelper();
@@ -99,9 +93,6 @@ namespace Fenlalio.CommonLibrary.Helpers
 
 namespace Fenlalio.CommonLibrary.MvcLib.TreeModel.ValueNodes
 {
-    /// <summary>
-    /// A string value that may be unset.
-    /// </summary>
     public class StringValueNode
     {
         public string Value { get; set; }
@@ -115,9 +106,6 @@ namespace Fenlalio.CommonLibrary.MvcLib.TreeModel.ValueNodes
 
 namespace Fenlalio.CommonLibrary.Services.Contracts.Common
 {
-    /// <summary>
-    /// How a user administers a company.
-    /// </summary>
     public enum AdministrativeModesDataContract
     {
         None,
@@ -128,9 +116,6 @@ namespace Fenlalio.CommonLibrary.Services.Contracts.Common
 
 namespace Fenlalio.CommonLibrary.Services.Contracts.Certificatekb
 {
-    /// <summary>
-    /// A business certificate kept by the Certificatekb service.
-    /// </summary>
     public class BusinessCertificateDataContract
     {
         public long Id { get; set; }

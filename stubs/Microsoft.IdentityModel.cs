@@ -27,9 +27,6 @@ namespace Microsoft.IdentityModel.Claims
 
 namespace Microsoft.IdentityModel.Tokens
 {
-    /// <summary>
-    /// What the handlers of a collection share.
-    /// </summary>
     public class SecurityTokenHandlerConfiguration
     {
         /// <summary>
@@ -38,9 +35,6 @@ namespace Microsoft.IdentityModel.Tokens
         public SecurityTokenResolver ServiceTokenResolver { get; set; }
     }
 
-    /// <summary>
-    /// The token handlers of a service.
-    /// </summary>
     public class SecurityTokenHandlerCollection : Collection<SamlSecurityTokenHandler>
     {
         public SecurityTokenHandlerConfiguration Configuration { get; } = new SecurityTokenHandlerConfiguration();

@@ -82,9 +82,6 @@ namespace AlneDex.Services.Community.Contracts.Administration
 
     #endregion // Messages
 
-    /// <summary>
-    /// The Administration service, answering from CommunityData.
-    /// </summary>
     public class AdministrationServiceClient : IDisposable
     {
         public GetRelyingPartyByRealmResponseMessage GetRelyingPartyByRealm(GetRelyingPartyByRealmRequestMessage request)

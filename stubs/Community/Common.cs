@@ -20,9 +20,6 @@ namespace AlneDex.Services.Community.Contracts.Common
         public bool IsSupplier { get; set; }
     }
 
-    /// <summary>
-    /// The Common service, answering from CommunityData.
-    /// </summary>
     public class CommonServiceClient : IDisposable
     {
         /// <summary>
@@ -60,9 +57,6 @@ namespace AlneDex.Services.Community.Contracts.Applications
 
     public class GetMarketplaceConfigurationIdByApplicationBaseAddressResponseMessage : ResponseMessage<ApplicationDataContract> { }
 
-    /// <summary>
-    /// The Applications service, answering from CommunityData.
-    /// </summary>
     public class ApplicationsServiceClient : IDisposable
     {
         public GetMarketplaceConfigurationIdByApplicationBaseAddressResponseMessage GetMarketplaceConfigurationIdByApplicationBaseAddress(GetMarketplaceConfigurationIdByApplicationBaseAddressRequestMessage request)
@@ -92,9 +86,6 @@ namespace AlneDex.Services.Community.Contracts.Certificatekb
         public BusinessCertificateDataContract Certificate { get; set; }
     }
 
-    /// <summary>
-    /// The Certificatekb service, answering from CommunityData.
-    /// </summary>
     public class CertificatekbServiceClient : IDisposable
     {
         /// <summary>

@@ -45,9 +45,6 @@ namespace AlneDex.Services.Community.Contracts.Companies
 
     #endregion // Messages
 
-    /// <summary>
-    /// The Companies service, answering from CommunityData.
-    /// </summary>
     public class CompaniesServiceClient : IDisposable
     {
         /// <summary>

@@ -212,9 +212,6 @@ namespace AlneDex.Services.Community.Contracts.Users
 
     #endregion // Messages
 
-    /// <summary>
-    /// The Users service, answering from CommunityData.
-    /// </summary>
     public class UsersServiceClient : IDisposable
     {
         #region Accesses
