@@ -148,6 +148,7 @@ namespace AlneDex.STS.Security.Tests
             Assert.Equal(7, login.BusinessCertificateId);
             Assert.Equal("Ann", login.DisplayName);
             Assert.Equal("P1", login.PortalCode);
+            Assert.Equal("127.0.0.2", login.Caller.RemoteHostAddress);
         }
 
         [Fact]
