@@ -122,11 +122,9 @@ namespace AlneDex.Services.Community.Contracts.Administration
         {
             Users.UserAccessLoggingDataContract entry = CommunityData.AccessLog.FirstOrDefault(e => request.UserAccessLoggingId != 0
                 ? e.AccessLoggingId == request.UserAccessLoggingId : e.Login.LoginGUID == request.LoginGUID);
-            List<PortalDataContract> portals = (from m in CommunityData.Memberships
-                                                join u in CommunityData.Users on m.UserId equals u.Id
-                                                join c in CommunityData.Companies on m.CompanyId equals c.Id
+            List<PortalDataContract> portals = (from m in CommunityData.MembershipsOf(request.UserCode, request.CompanyCode)
                                                 join p in CommunityData.Portals on (long?)m.PortalId equals p.Id
-                                                where m.IsActive && u.Code == request.UserCode && c.Code == request.CompanyCode
+                                                where m.IsActive
                                                 select p).ToList();
 
             ValidateUserContextResponseMessage response = new ValidateUserContextResponseMessage

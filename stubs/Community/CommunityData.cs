@@ -1,6 +1,7 @@
 // Stand-in for the AlneDex Community services (WCF servers that can't be had): the one store that their
 // in-process clients answer from, and the message base classes. No network, no WCF hosting.
 using System.Collections.Generic;
+using System.Linq;
 using AlneDex.Services.Community.Contracts.Administration;
 using AlneDex.Services.Community.Contracts.Applications;
 using AlneDex.Services.Community.Contracts.Companies;
@@ -27,6 +28,18 @@ namespace AlneDex.Services.Community
         public static List<UserAccessLoggingDataContract> AccessLog = new List<UserAccessLoggingDataContract>();
         public static List<UserAccessFailedLoginRequestMessage> FailedLogins = new List<UserAccessFailedLoginRequestMessage>();
         public static List<BusinessCertificateDataContract> BusinessCertificates = new List<BusinessCertificateDataContract>();
+
+        /// <summary>
+        /// The memberships of the user with that code in the company with that code.
+        /// </summary>
+        public static IEnumerable<MembershipDataContract> MembershipsOf(string userCode, string companyCode)
+        {
+            return from m in Memberships
+                   join u in Users on m.UserId equals u.Id
+                   join c in Companies on m.CompanyId equals c.Id
+                   where u.Code == userCode && c.Code == companyCode
+                   select m;
+        }
     }
 
     #region Messages

@@ -350,12 +350,7 @@ namespace AlneDex.Services.Community.Contracts.Users
         {
             return new MembershipDetailGetByUserAndCompanyResponseMessage
             {
-                QueryResult = new QueryResultListDataContract<MembershipDataContract>(
-                    (from m in CommunityData.Memberships
-                     join u in CommunityData.Users on m.UserId equals u.Id
-                     join c in CommunityData.Companies on m.CompanyId equals c.Id
-                     where u.Code == request.UserCode && c.Code == request.CompanyCode
-                     select m).ToList())
+                QueryResult = new QueryResultListDataContract<MembershipDataContract>(CommunityData.MembershipsOf(request.UserCode, request.CompanyCode).ToList())
             };
         }
 
