@@ -18,18 +18,18 @@ namespace AlneDex.STS.Security
             userCode = string.Empty;
 
             UserDataContract user = null;
-            using (UsersServiceClient alertService = new UsersServiceClient())
+            using (UsersServiceClient proxy = new UsersServiceClient())
             {
                 var RequestMessage = new GetUserAccessByCertificateThumbprintRequestMessage(AlneDexUtils.STSRequestMessageInfo());
                 RequestMessage.Thumbprint = thumbprint;
 
-                var responseMessage = alertService.GetUserAccessByCertificateThumbprint(RequestMessage);
+                var responseMessage = proxy.GetUserAccessByCertificateThumbprint(RequestMessage);
                 if (responseMessage.QueryResult != null)
                 {
                     var RequestMessageInner = new UserGetByIdRequestMessage(AlneDexUtils.STSRequestMessageInfo());
                     RequestMessageInner.Id = responseMessage.QueryResult.UserId;
 
-                    var responseMessageInner = alertService.UserGetById(RequestMessageInner);
+                    var responseMessageInner = proxy.UserGetById(RequestMessageInner);
 
                     user = responseMessageInner.QueryResult;
                 }
@@ -51,7 +51,7 @@ namespace AlneDex.STS.Security
             userAccessId = -1;
 
             GetUserAccessByCertificateThumbprintQueryResultSetDataContract user = null;
-            using (UsersServiceClient alertService = new UsersServiceClient())
+            using (UsersServiceClient proxy = new UsersServiceClient())
             {
                 var RequestMessage = new GetUserAccessByCertificateThumbprintRequestMessage(AlneDexUtils.STSRequestMessageInfo())
                 {
@@ -61,7 +61,7 @@ namespace AlneDex.STS.Security
                 };
 
 
-                var responseMessage = alertService.GetUserAccessByCertificateThumbprint(RequestMessage);
+                var responseMessage = proxy.GetUserAccessByCertificateThumbprint(RequestMessage);
                 if (responseMessage.QueryResult != null)
                 {
                     user = responseMessage.QueryResult;
@@ -85,7 +85,7 @@ namespace AlneDex.STS.Security
         public static BusinessCertificateDataContract GetBusinessCertificate(X509Certificate2 certificate)
         {
             BusinessCertificateDataContract result = null;
-            using (CertificatekbServiceClient alertService = new CertificatekbServiceClient())
+            using (CertificatekbServiceClient proxy = new CertificatekbServiceClient())
             {
                 var RequestMessage = new BusinessCertificateCreateRequestMessage(AlneDexUtils.STSRequestMessageInfo())
                 {
@@ -93,7 +93,7 @@ namespace AlneDex.STS.Security
                 };
 
 
-                var responseMessage = alertService.BusinessCertificateCreate(RequestMessage);
+                var responseMessage = proxy.BusinessCertificateCreate(RequestMessage);
                 if (responseMessage != null)
                 {
                     result = responseMessage.Certificate;
