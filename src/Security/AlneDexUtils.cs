@@ -538,13 +538,13 @@ namespace AlneDex.STS.Security
             string portalCode = null;
             using (AdministrationServiceClient administrationClient = new AdministrationServiceClient())
             {
-                GetPortalByMarketplaceConfigurationCodeResponseMessage returnMesage = administrationClient.GetPortalByMarketplaceConfigurationCode(
+                GetPortalByMarketplaceConfigurationCodeResponseMessage returnMessage = administrationClient.GetPortalByMarketplaceConfigurationCode(
                     new GetPortalByMarketplaceConfigurationCodeRequestMessage(STSRequestMessageInfo())
                     {
                         MarketplaceConfigurationCode = marketplaceConfigurationCode
                     });
 
-                portalCode = returnMesage.QueryResult.PortalCode;
+                portalCode = returnMessage.QueryResult.PortalCode;
             }
 
             return portalCode;
@@ -689,9 +689,9 @@ namespace AlneDex.STS.Security
             // Fetch company profile preferred language
             if (String.IsNullOrEmpty(languageCode))
             {
-                using (CompaniesServiceClient proxyCompaines = new CompaniesServiceClient())
+                using (CompaniesServiceClient proxyCompanies = new CompaniesServiceClient())
                 {
-                    GetCompanyLocalizationSettingsResponseMessage response = proxyCompaines.GetCompanyLocalizationSettings(
+                    GetCompanyLocalizationSettingsResponseMessage response = proxyCompanies.GetCompanyLocalizationSettings(
                         new GetCompanyLocalizationSettingsRequestMessage(STSRequestMessageInfo()) 
                         { 
                             CompanyCode = companyCode 
