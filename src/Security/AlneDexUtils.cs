@@ -69,13 +69,13 @@ namespace AlneDex.STS.Security
                 {
                     using (AdministrationServiceClient proxy = new AdministrationServiceClient())
                     {
-                        RequestMessageInfo RequestMsg = new RequestMessageInfo()
+                        RequestMessageInfo realmRequestMessageInfo = new RequestMessageInfo()
                         {
                             ApplicationName = CommonSettings.ApplicationName,
                             CompanyCode = CommonSettings.SystemUserCode,
                             UserCode = CommonSettings.SystemUserCode
                         };
-                        GetRelyingPartyByRealmRequestMessage requestMsg = new GetRelyingPartyByRealmRequestMessage(RequestMsg);
+                        GetRelyingPartyByRealmRequestMessage requestMsg = new GetRelyingPartyByRealmRequestMessage(realmRequestMessageInfo);
                         requestMsg.Realm = currentRealm;
 
                         GetRelyingPartyByRealmResponseMessage response = proxy.GetRelyingPartyByRealm(requestMsg);
