@@ -108,7 +108,7 @@ namespace AlneDex.STS.Security
             {
                 RequestMessageInfo reqMessageInfo = STSRequestMessageInfo(session, request);
                 reqMessageInfo.UserCode = userCode;
-                reqMessageInfo.CompanyCode = Fenlalio.CommonLibrary.Common.CommonSettings.SystemCompanyCode;
+                reqMessageInfo.CompanyCode = CommonSettings.SystemCompanyCode;
 
                 GetClientTypeRequestMessage msgRequest = new GetClientTypeRequestMessage(reqMessageInfo);
                 msgRequest.CompanyCode = companyCode;
@@ -316,8 +316,6 @@ namespace AlneDex.STS.Security
             {
                 RequestMessageInfo reqMessageInfo = STSRequestMessageInfo(session, request);
                 reqMessageInfo.RemoteHostAddress = remoteHostAddress;
-
-                UserAccessDataContract accessData = new UserAccessDataContract();
 
                 using (UsersServiceClient proxy = new UsersServiceClient())
                 {
@@ -648,8 +646,7 @@ namespace AlneDex.STS.Security
                 {
                     if (StarterTokenServiceConfiguration.Current.SecurityTokenHandlers[i].TokenType.Equals(token.GetType()))
                     {
-                        var Claims = StarterTokenServiceConfiguration.Current.SecurityTokenHandlers[i].ValidateToken(token);
-                        claimsPrincipal = new ClaimsPrincipal(Claims);
+                        claimsPrincipal = new ClaimsPrincipal(StarterTokenServiceConfiguration.Current.SecurityTokenHandlers[i].ValidateToken(token));
                         if (claimsPrincipal == null) break;
                         validToken = true;
                         break;
