@@ -96,7 +96,7 @@ namespace AlneDex.STS.Security
 
         #endregion // Default RequestMessageInfo
 
-        #region Stuff
+        #region Client Types
 
         public static void GetClientTypes(HttpSessionState session, HttpRequest request, string userCode, string companyCode, out bool IsBuyer, out bool IsSupplier)
         {
@@ -119,7 +119,7 @@ namespace AlneDex.STS.Security
             }
         }
 
-        #endregion // Stuff
+        #endregion // Client Types
 
         #region Session Info
 
