@@ -20,16 +20,16 @@ namespace AlneDex.STS.Security
             UserDataContract user = null;
             using (UsersServiceClient proxy = new UsersServiceClient())
             {
-                var RequestMessage = new GetUserAccessByCertificateThumbprintRequestMessage(AlneDexUtils.STSRequestMessageInfo());
-                RequestMessage.Thumbprint = thumbprint;
+                var requestMessage = new GetUserAccessByCertificateThumbprintRequestMessage(AlneDexUtils.STSRequestMessageInfo());
+                requestMessage.Thumbprint = thumbprint;
 
-                var responseMessage = proxy.GetUserAccessByCertificateThumbprint(RequestMessage);
+                var responseMessage = proxy.GetUserAccessByCertificateThumbprint(requestMessage);
                 if (responseMessage.QueryResult != null)
                 {
-                    var RequestMessageInner = new UserGetByIdRequestMessage(AlneDexUtils.STSRequestMessageInfo());
-                    RequestMessageInner.Id = responseMessage.QueryResult.UserId;
+                    var requestMessageInner = new UserGetByIdRequestMessage(AlneDexUtils.STSRequestMessageInfo());
+                    requestMessageInner.Id = responseMessage.QueryResult.UserId;
 
-                    var responseMessageInner = proxy.UserGetById(RequestMessageInner);
+                    var responseMessageInner = proxy.UserGetById(requestMessageInner);
 
                     user = responseMessageInner.QueryResult;
                 }
@@ -53,7 +53,7 @@ namespace AlneDex.STS.Security
             GetUserAccessByCertificateThumbprintQueryResultSetDataContract user = null;
             using (UsersServiceClient proxy = new UsersServiceClient())
             {
-                var RequestMessage = new GetUserAccessByCertificateThumbprintRequestMessage(AlneDexUtils.STSRequestMessageInfo())
+                var requestMessage = new GetUserAccessByCertificateThumbprintRequestMessage(AlneDexUtils.STSRequestMessageInfo())
                 {
                     Thumbprint = certificate.Thumbprint,
                     Certificate = certificate.GetRawCertData()
@@ -61,7 +61,7 @@ namespace AlneDex.STS.Security
                 };
 
 
-                var responseMessage = proxy.GetUserAccessByCertificateThumbprint(RequestMessage);
+                var responseMessage = proxy.GetUserAccessByCertificateThumbprint(requestMessage);
                 if (responseMessage.QueryResult != null)
                 {
                     user = responseMessage.QueryResult;
@@ -87,13 +87,13 @@ namespace AlneDex.STS.Security
             BusinessCertificateDataContract result = null;
             using (CertificatekbServiceClient proxy = new CertificatekbServiceClient())
             {
-                var RequestMessage = new BusinessCertificateCreateRequestMessage(AlneDexUtils.STSRequestMessageInfo())
+                var requestMessage = new BusinessCertificateCreateRequestMessage(AlneDexUtils.STSRequestMessageInfo())
                 {
                     CertificateData = certificate.GetRawCertData()
                 };
 
 
-                var responseMessage = proxy.BusinessCertificateCreate(RequestMessage);
+                var responseMessage = proxy.BusinessCertificateCreate(requestMessage);
                 if (responseMessage != null)
                 {
                     result = responseMessage.Certificate;
